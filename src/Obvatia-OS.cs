@@ -15,6 +15,15 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Controls;
 
+// Inactif d'abord : un reglage neuf part inactif, donc activable.
+internal enum Etat
+{
+    Inactif,
+    Actif,
+    Fixe,
+    AVerifier
+}
+
 internal class Reglage
 {
     public string Id;
