@@ -19,11 +19,14 @@ public class LiaisonTests
         Assert.Null(await Liaison.Ouvrir("/bin/true", "", false, _ => { }));
     }
 
-    [Fact]
-    public async Task OuvrirPuisEnvoyerRendLesLignesSansLeMarqueur()
+    // admin vrai passe par le lancement via le shell (runas).
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task OuvrirPuisEnvoyerRendLesLignesSansLeMarqueur(bool admin)
     {
         var recu = new List<string>();
-        var l = await Liaison.Ouvrir(Moteur, "", false, recu.Add);
+        var l = await Liaison.Ouvrir(Moteur, "", admin, recu.Add);
         Assert.NotNull(l);
         Assert.Equal(new[] { "Moteur pret" }, recu);
 
@@ -34,16 +37,6 @@ public class LiaisonTests
         recu.Clear();
         Assert.True(await l.Envoyer("Verifier Tout", recu.Add));
         Assert.Equal(new[] { "Verifier", "Tout" }, recu);
-        l.Fermer();
-    }
-
-    [Fact]
-    public async Task OuvrirEnAdministrateurAtteintLeMoteur()
-    {
-        var recu = new List<string>();
-        var l = await Liaison.Ouvrir(Moteur, "", true, recu.Add);
-        Assert.NotNull(l);
-        Assert.Equal(new[] { "Moteur pret" }, recu);
         l.Fermer();
     }
 
