@@ -72,9 +72,9 @@ internal class Modele
 
     // Remplis a l'execution.
     public bool Ajoute;
-    public System.Windows.Controls.ContentControl Carte;
-    public System.Windows.Controls.Button Bouton;
-    public System.Windows.Controls.TextBlock Compte, TexteNom, TexteDetail;
+    public ContentControl Carte;
+    public Button Bouton;
+    public TextBlock Compte, TexteNom, TexteDetail;
 }
 
 internal class Ordre
